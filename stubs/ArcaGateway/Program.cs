@@ -185,7 +185,7 @@ sealed class Store(string userName, string password)
                 authRefNum = order.AuthRefNum,
                 paymentAmountInfo = new { depositedAmount = order.Deposited, refundedAmount = order.Refunded },
                 cardAuthInfo = new { maskedPan = order.Card?.MaskedPan, expiration = order.Card?.Expiry },
-                bindingInfo = new { bindingId = order.Card?.ClientId is null ? null : order.Card.BindingId, clientId = order.ClientId },
+                bindingInfo = new { bindingId = order.Card is { } card && _bindings.ContainsKey(card.BindingId) ? card.BindingId : null, clientId = order.ClientId },
             };
     }
 
