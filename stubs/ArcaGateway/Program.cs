@@ -86,7 +86,7 @@ app.MapPost("/payment/page/{orderId}", async (string orderId, HttpRequest reques
         }
 
         var card = new Card(Guid.NewGuid().ToString(), order.ClientId, pan[..6] + new string('*', pan.Length - 10) + pan[^4..], expiry);
-        store.Pay(order, card, saveFor: order.ClientId);
+        store.Pay(order, card);
         return Results.Redirect(order.ReturnUrl + (order.ReturnUrl.Contains('?') ? '&' : '?') + "orderId=" + order.Id);
     }
 });
@@ -243,12 +243,12 @@ sealed class Store(string userName, string password)
             return Error(2, "The card is not one of the order's client.");
         }
 
-        Pay(order, card, saveFor: null);
+        Pay(order, card);
         return order.Status == 2 ? new { errorCode = 0 } : Error(2, "The payment was declined.");
     }
 
     /// <summary>Pays the order with the card, or declines it when the card has expired; saves the card for a client.</summary>
-    public void Pay(Order order, Card card, string? saveFor)
+    public void Pay(Order order, Card card)
     {
         order.Card = card;
         if (string.CompareOrdinal(card.Expiry, DateTime.UtcNow.ToString("yyyyMM", CultureInfo.InvariantCulture)) < 0)
@@ -262,7 +262,7 @@ sealed class Store(string userName, string password)
         order.ActionCode = 0;
         order.Deposited = order.Amount;
         order.AuthRefNum = (++_authRefs).ToString("D6", CultureInfo.InvariantCulture);
-        if (saveFor is not null)
+        if (card.ClientId is not null)
         {
             _bindings[card.BindingId] = card;
         }
