@@ -175,8 +175,9 @@ internal sealed class ArcaStoredCredentialService
         var status = await _api.GetOrderStatusByNumberAsync(orderNumber, ct);
 
         // Only an order Arca does not know counts as not found. Any known order counts as found,
-        // whatever its state.
-        return status.IsUnknownOrder ? new StoredChargeLookup(Found: false) : ToLookup(status, orderNumber);
+        // whatever its state. The gateway's order id, as the first charge reported it, is the
+        // fallback reference; the order number only when Arca sends no order id.
+        return status.IsUnknownOrder ? new StoredChargeLookup(Found: false) : ToLookup(status, status.OrderId ?? orderNumber);
     }
 
     /// Reads an order through the mapper, which already owns what an order's state means.

@@ -13,7 +13,8 @@ internal sealed record ArcaOrderStatus(
     string? BindingId = null,
     string? MaskedPan = null,
     string? Expiration = null,
-    int? ActionCode = null)
+    int? ActionCode = null,
+    string? OrderId = null)
 {
     public bool IsSuccess => ErrorCode == 0;
 

@@ -221,7 +221,11 @@ internal sealed class ArcaApiClient : IArcaApi
             ArcaJson.GetString(ArcaJson.GetObject(root, "bindingInfo"), "bindingId"),
             ArcaJson.GetString(card, "maskedPan"),
             ArcaJson.GetString(card, "expiration"),
-            ArcaJson.GetInt(root, "actionCode"));
+            ArcaJson.GetInt(root, "actionCode"),
+            // The gateway's own order id comes back among the order's attributes, named "mdOrder".
+            root.TryGetProperty("attributes", out var attributes) && attributes.ValueKind == JsonValueKind.Array
+                ? attributes.EnumerateArray().Where(a => ArcaJson.GetString(a, "name") == "mdOrder").Select(a => ArcaJson.GetString(a, "value")).FirstOrDefault()
+                : null);
 
         if (!status.IsSuccess && !status.IsUnknownOrder)
         {

@@ -177,6 +177,7 @@ sealed class Store(string userName, string password)
             {
                 errorCode = 0,
                 orderNumber = order.Number,
+                attributes = new[] { new { name = "mdOrder", value = order.Id } },
                 orderStatus = order.Status,
                 actionCode = order.ActionCode,
                 amount = order.Amount,
