@@ -16,9 +16,9 @@ internal sealed record ArcaOrderStatus(
     int? ActionCode = null,
     string? OrderId = null)
 {
-    public bool IsSuccess => ErrorCode == 0;
+    public bool IsSuccess => ErrorCode == (int)ArcaErrorCode.Success;
 
-    public bool IsUnknownOrder => ErrorCode == 6;
+    public bool IsUnknownOrder => ErrorCode == (int)ArcaErrorCode.UnregisteredOrderId;
 
     /// <summary>
     /// Null when OrderStatus is missing or not a defined ArcaOrderStatusCode value, so an
