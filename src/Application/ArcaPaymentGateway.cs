@@ -54,7 +54,7 @@ public sealed class ArcaPaymentGateway : PaymentGatewayBase, IPaymentPlugin, ISt
     /// <summary>The ISO 4217 numeric currency code the bank settles in.</summary>
     public string CurrencyCode => ConfiguredCurrency() is { } currency
         ? ArcaCurrencies.ToNumeric(currency)
-        : "000";
+        : ArcaCurrencies.UnknownNumeric;
 
     public async Task<PaymentSession> CreatePaymentAsync(PaymentInstruction instruction, CancellationToken ct)
     {
