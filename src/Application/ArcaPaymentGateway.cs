@@ -13,6 +13,7 @@ using Renrelia.Hostpanel.Plugins.Arca.Domain;
 using Renrelia.Hostpanel.Plugins.Arca.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Arca.Infrastructure;
 using Renrelia.Hostpanel.Plugins.Arca.Infrastructure.Configuration;
+using Renrelia.Hostpanel.Plugins.Arca.Infrastructure.Exceptions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -128,8 +129,8 @@ public sealed class ArcaPaymentGateway : PaymentGatewayBase, IPaymentPlugin, ISt
         if (status.IsUnknownOrder)
         {
             // There is nothing to refund.
-            throw new Infrastructure.Exceptions.ArcaApiException(
-                Domain.Enums.ArcaFailureKind.Gateway,
+            throw new ArcaApiException(
+                ArcaFailureKind.Gateway,
                 "getOrderStatusExtended.do: the order is unknown, so there is nothing to refund.",
                 null);
         }
@@ -187,7 +188,7 @@ public sealed class ArcaPaymentGateway : PaymentGatewayBase, IPaymentPlugin, ISt
                     await client.ReverseAsync(gatewayOrderId, ct);
                     return new PaymentCancelResult(PaymentCancelOutcome.Cancelled, gatewayOrderId);
                 }
-                catch (Infrastructure.Exceptions.ArcaApiException rejected) when (rejected.Kind == ArcaFailureKind.Gateway)
+                catch (ArcaApiException rejected) when (rejected.Kind == ArcaFailureKind.Gateway)
                 {
                     // The order may have moved on between the status read and
                     // the reversal, so its status is read again; one that is
